@@ -167,7 +167,8 @@ namespace DataLayer
             {
                 // The whole file goes out as one batch; a script containing GO separators would
                 // fail on SQL Server.
-                InsertQuery(strScript);
+                if (InsertQuery(strScript) == (int)QueryResult.ERROR)
+                    return (int)QueryResult.ERROR;
             }
             catch (Exception e)
             {
@@ -590,9 +591,9 @@ namespace DataLayer
                     result = SqlHelper.ExecuteNonQuery(connection, CommandType.Text, query);
                 }
 
-                // ExecuteNonQuery returns -1 for statements that report no row count, so those
-                // count as errors here.
-                if (result >= 0)
+                // ExecuteNonQuery returns -1 for statements that report no row count, such as
+                // CREATE DATABASE; those count as success, and a failure throws.
+                if (result >= -1)
                 {
 
                     return (int)QueryResult.SUCCESS;
@@ -613,16 +614,14 @@ namespace DataLayer
         public String PerformInsertQuery(string query, string primaryKey)
         {
             string result = "-1";
-            int resultQuery = 0;
             try
             {
                 using (SqlConnection connection = new SqlConnection(_sqlConnection))
                 {
-                    resultQuery = SqlHelper.ExecuteNonQuery(connection, CommandType.Text, query);
+                    // The key comes back from the batch's closing SELECT, under primaryKey.
+                    result = SqlHelper.ExecuteDataset(connection, CommandType.Text, query).Tables[0].Rows[0][primaryKey].ToString();
                 }
 
-
-                // Always returns "-1", even on success; the key is not read back.
                 return result;
             }
             catch (Exception e)

@@ -1,0 +1,1 @@
+-- Portuguese language data: the library has none of its own.

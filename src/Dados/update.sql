@@ -1,0 +1,1 @@
+-- Upgrade steps, run when the program is newer than the database: none yet.

@@ -94,17 +94,26 @@ namespace SqlServer
                     byte[] message;
                     while ((message = Receive(out type)) != null)
                     {
-                        if (type == 0x12)
-                            Send(new byte[] { 0x00, 0, 11, 0, 6, 0x01, 0, 17, 0, 1, 0xFF, 12, 0, 0, 0, 0, 0, 0x02 });
-                        else if (type == 0x10)
-                            Login(message);
-                        else if (type == 0x01)
+                        try
                         {
-                            int headers = BitConverter.ToInt32(message, 0);
-                            Execute(Encoding.Unicode.GetString(message, headers, message.Length - headers), new Dictionary<string, object>());
+                            if (type == 0x12)
+                                Send(new byte[] { 0x00, 0, 11, 0, 6, 0x01, 0, 17, 0, 1, 0xFF, 12, 0, 0, 0, 0, 0, 0x02 });
+                            else if (type == 0x10)
+                                Login(message);
+                            else if (type == 0x01)
+                            {
+                                int headers = BitConverter.ToInt32(message, 0);
+                                Execute(Encoding.Unicode.GetString(message, headers, message.Length - headers), new Dictionary<string, object>());
+                            }
+                            else if (type == 0x03)
+                                Rpc(message);
                         }
-                        else if (type == 0x03)
-                            Rpc(message);
+                        catch (Exception e) when (!(e is IOException))
+                        {
+                            MemoryStream tokens = new MemoryStream();
+                            Error(new BinaryWriter(tokens, Encoding.Unicode), e.Message);
+                            Send(tokens.ToArray());
+                        }
                     }
                 }
                 catch (IOException)
@@ -195,7 +204,7 @@ namespace SqlServer
             BinaryReader r = new BinaryReader(new MemoryStream(rpc), Encoding.Unicode);
             r.ReadBytes(r.ReadInt32() - 4);
             if (r.ReadUInt16() != 0xFFFF || r.ReadUInt16() != 10)
-                throw new IOException("Only sp_executesql is served");
+                throw new NotSupportedException("Only sp_executesql is served");
             r.ReadUInt16();
             List<object> values = new List<object>();
             Dictionary<string, object> parameters = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
@@ -269,19 +278,23 @@ namespace SqlServer
             }
             catch (Exception e)
             {
-                string message = e.Message;
-                w.Write((byte)0xAA);
-                w.Write((ushort)(14 + 2 * message.Length));
-                w.Write(50000);
-                w.Write((byte)1);
-                w.Write((byte)16);
-                w.Write((ushort)message.Length);
-                w.Write(message.ToCharArray());
-                w.Write((short)0);
-                w.Write(1);
-                Done(w, 0x02, 0, 0);
+                Error(w, e.Message);
             }
             Send(tokens.ToArray());
+        }
+
+        private static void Error(BinaryWriter w, string message)
+        {
+            w.Write((byte)0xAA);
+            w.Write((ushort)(14 + 2 * message.Length));
+            w.Write(50000);
+            w.Write((byte)1);
+            w.Write((byte)16);
+            w.Write((ushort)message.Length);
+            w.Write(message.ToCharArray());
+            w.Write((short)0);
+            w.Write(1);
+            Done(w, 0x02, 0, 0);
         }
 
         private void Run(SQLiteConnection db, string statement, Dictionary<string, object> parameters, BinaryWriter w)

@@ -17,20 +17,20 @@ namespace DataLayer.Tests
     /// <summary>The stand-ins that the tests share, each on a loopback port.</summary>
     public static class Servers
     {
-        public static readonly SqlServer.Server Sql;
+        private static readonly string Configured = ConfigurationManager.ConnectionStrings["MyDbConnSQLServer"].ConnectionString;
 
         static Servers()
         {
-            // It listens where the program's config sends new DataLayer(), and holds its database.
-            string configured = ConfigurationManager.ConnectionStrings["MyDbConnSQLServer"].ConnectionString;
-            Sql = new SqlServer.Server(int.Parse(new SqlConnectionStringBuilder(configured).DataSource.Split(',')[1]), TempPath("sqlserver"));
-            Sql.Start();
+            // The SQL Server stand-in listens where the program's config sends new DataLayer(),
+            // and holds its database.
+            SqlServer.Server sql = new SqlServer.Server(int.Parse(new SqlConnectionStringBuilder(Configured).DataSource.Split(',')[1]), TempPath("sqlserver"));
+            sql.Start();
             new DataLayer(Connection("Shop"), false, null, false);
         }
 
         public static string Connection(string database)
         {
-            return "Data Source=127.0.0.1," + Sql.Port + ";Initial Catalog=" + database + ";User ID=sa;Password=unused";
+            return new SqlConnectionStringBuilder(Configured) { InitialCatalog = database }.ConnectionString;
         }
 
         public static AccessDataWS.Service Service(string connection, bool sqlite)

@@ -53,11 +53,6 @@ namespace SqlServer
             }) { IsBackground = true }.Start();
         }
 
-        public void Stop()
-        {
-            _listener.Stop();
-        }
-
         public static void Main(string[] args)
         {
             Server server = new Server(int.Parse(args[0]), args[1]);
@@ -206,18 +201,20 @@ namespace SqlServer
             if (r.ReadUInt16() != 0xFFFF || r.ReadUInt16() != 10)
                 throw new NotSupportedException("Only sp_executesql is served");
             r.ReadUInt16();
-            List<object> values = new List<object>();
+            // sp_executesql takes @stmt, then @params (the declarations), then the parameters.
+            string statement = null;
             Dictionary<string, object> parameters = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-            while (r.BaseStream.Position < rpc.Length)
+            for (int index = 0; r.BaseStream.Position < rpc.Length; index++)
             {
                 string name = new string(r.ReadChars(r.ReadByte()));
                 r.ReadByte();
                 object value = ReadValue(r);
-                if (values.Count >= 2)
+                if (index == 0)
+                    statement = (string)value;
+                else if (index >= 2)
                     parameters[name] = value;
-                values.Add(value);
             }
-            Execute((string)values[0], parameters);
+            Execute(statement, parameters);
         }
 
         private static object ReadValue(BinaryReader r)

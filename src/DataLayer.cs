@@ -27,10 +27,12 @@ namespace DataLayer
 
         /// <summary>
         /// The web service flag wins over the SQLite flag; with neither, the string is used as a
-        /// SQL Server connection string. Only the branch chosen sets its own connection field.
+        /// SQL Server connection string. The string is kept in every mode, as the version check
+        /// reads the database name from it.
         /// </summary>
         public DataLayer(string sqlConnection, bool accessByWebService, string wsIp, bool UseSQLLite)
         {
+            _sqlConnection = sqlConnection;
             if (accessByWebService)
             {
                 _accessDoneByWS = true;
@@ -52,7 +54,6 @@ namespace DataLayer
                 {
                     _accessDoneByWS = false;
                     _accessDoneSQLite = false;
-                    _sqlConnection = sqlConnection;
                 }
             }
             // The logger must exist before the version check, which logs at each step and on
@@ -72,8 +73,14 @@ namespace DataLayer
         public bool CheckDatabaseExists()
         {
             // Queries sys.databases, which exists only on SQL Server; on SQLite the select fails,
-            // returns null and the database counts as missing.
-            DataTable dt = SelectQuery(string.Format("SELECT database_id FROM sys.databases WHERE Name = '{0}'; ", GetDatabaseName()));
+            // returns null and the database counts as missing. On SQL Server it is read from
+            // master, as the database itself may not exist yet.
+            string databaseName = GetDatabaseName();
+            string sqlConnection = _sqlConnection;
+            if (!_accessDoneByWS && !_accessDoneSQLite)
+                _sqlConnection = new SqlConnectionStringBuilder(sqlConnection) { InitialCatalog = "master" }.ConnectionString;
+            DataTable dt = SelectQuery(string.Format("SELECT database_id FROM sys.databases WHERE Name = '{0}'; ", databaseName));
+            _sqlConnection = sqlConnection;
             if (dt != null && dt.Rows.Count > 0)
                 return true;
             else
@@ -147,14 +154,14 @@ namespace DataLayer
                 }
                 // A DB_NAME placeholder becomes the configured database name. Otherwise a leading
                 // USE line is dropped up to the first "IF", so the script runs on the database in
-                // the connection string.
+                // the connection string; without an "IF", only the USE line is dropped.
                 if (strScript.Contains("DB_NAME"))
                 {
                     strScript = strScript.Replace("DB_NAME", GetDatabaseName());
                 }
                 else if (strScript.StartsWith("USE "))
                 {
-                    strScript = strScript.Remove(0, strScript.IndexOf("IF"));
+                    strScript = strScript.Remove(0, strScript.Contains("IF") ? strScript.IndexOf("IF") : strScript.IndexOf('\n') + 1);
                 }
             }
             catch (Exception e)
@@ -264,8 +271,15 @@ namespace DataLayer
                 else
                 {
                     // Each step runs only after the one before succeeded, and the version is
-                    // stamped only when all four pass.
-                    if (InsertQuery(string.Format("IF NOT EXISTS(SELECT * FROM sys.databases WHERE name = '{0}') CREATE DATABASE {0}; ", GetDatabaseName())) >= (int)QueryResult.SUCCESS)
+                    // stamped only when all four pass. On SQL Server the database is created from
+                    // master, as a connection to the missing database fails.
+                    string databaseName = GetDatabaseName();
+                    string sqlConnection = _sqlConnection;
+                    if (!_accessDoneByWS && !_accessDoneSQLite)
+                        _sqlConnection = new SqlConnectionStringBuilder(sqlConnection) { InitialCatalog = "master" }.ConnectionString;
+                    int created = InsertQuery(string.Format("IF NOT EXISTS(SELECT * FROM sys.databases WHERE name = '{0}') CREATE DATABASE {0}; ", databaseName));
+                    _sqlConnection = sqlConnection;
+                    if (created >= (int)QueryResult.SUCCESS)
                     {
                         _log.Log.Debug("success CreateDatabase");
                         if (RunScripts(0) >= (int)QueryResult.SUCCESS)
@@ -488,15 +502,16 @@ namespace DataLayer
                 Directory.CreateDirectory(picturesLocation);
             }
 
-            Bitmap photo = Bytes2Bitmap(picture);
-
-            // The format comes from the file name's extension, defaulting to PNG.
-            photo.Save(fileLocation);
+            using (Bitmap photo = Bytes2Bitmap(picture))
+            {
+                // The format comes from the file name's extension, defaulting to PNG.
+                photo.Save(fileLocation);
+            }
 
             return (int)QueryResult.SUCCESS;
         }
 
-        public void savePictureToDatabase(string filename, byte[] picture, string idVisitors)
+        public int savePictureToDatabase(string filename, byte[] picture, string idVisitors)
         {
             var myacParamID = Guid.NewGuid().ToString();
             // Takes a new GUID as key; the image goes in as a VarBinary sized to the array.
@@ -512,16 +527,17 @@ namespace DataLayer
                     myACmd.Parameters.AddWithValue("@idVisitorsPictures", myacParamID);
                     myACmd.Parameters.AddWithValue("@idVisitors", idVisitors ?? string.Empty);
                     myACmd.Parameters.AddWithValue("@imageName", filename ?? string.Empty);
-                    // Writes straight to SQL Server whatever backend was chosen. Failures are
-                    // logged and not reported to the caller.
-                    myACmd.Parameters.Add(parm); ExecuteNonQuery(myACmd);
+                    // Writes straight to SQL Server whatever backend was chosen. Returns the rows
+                    // written, or -1 on failure.
+                    myACmd.Parameters.Add(parm); return ExecuteNonQuery(myACmd);
                 }
             }
             catch (Exception ex)
             {
                 _log.Log.Info(sqlSelect);
-                _log.Log.Error("Error add new absences!", ex);
+                _log.Log.Error("Error saving visitor picture!", ex);
             }
+            return (int)QueryResult.ERROR;
         }
 
         /// <summary>

@@ -28,7 +28,7 @@ namespace DataLayer
                 // also changes matching text inside string literals.
                 sql = sql.Replace("SET DATEFORMAT ymd ", "");
                 sql = sql.Replace("SET DATEFORMAT ymd", "");
-                sql = sql.Replace("\r\n", "");
+                sql = sql.Replace("\r\n", " ");
                 // Boolean literals become 1/0 to match integer columns.
                 sql = sql.Replace("'True'", "'1'");
                 sql = sql.Replace("'False'", "'0'");

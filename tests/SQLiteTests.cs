@@ -44,6 +44,7 @@ namespace DataLayer.Tests
             Assert.Single(t.Rows);
             Assert.Equal("a", t.Rows[0]["name"]);
             Assert.Equal(2, dl.SelectQuery("SELECT TOP 1 name FROM Item").Rows.Count);
+            Assert.Single(dl.SelectQuery("SELECT name\r\nFROM Item WHERE active = 1").Rows);
         }
 
         [Fact]

@@ -32,6 +32,7 @@ namespace DataLayer.Tests
             Assert.Equal(0, dl.InsertQuery("CREATE TABLE Supplier (id INT IDENTITY(1,1) PRIMARY KEY, name NVARCHAR(50))"));
             Assert.Equal("1", dl.InsertQuery("INSERT INTO Supplier (name) VALUES ('a'); SELECT @@IDENTITY AS id", "id"));
             Assert.Equal("2", dl.InsertQuery("INSERT INTO Supplier (name) VALUES ('b'); SELECT @@IDENTITY AS id", "id"));
+            Assert.True(new DataLayer(Servers.Connection("Shop"), true, service.Url, false).CheckDatabaseExists());
         }
 
         [Fact]

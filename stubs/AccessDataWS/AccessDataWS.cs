@@ -1,6 +1,6 @@
 // Stand-in for the AccessDataWS web service, which cannot be had here. It answers the SOAP 1.1
 // calls of the library's proxy (DataLayer.wsAccess.AccessDataService) on HttpListener at
-// http://127.0.0.1:<port>/AccessDataWS/Service.asmx and runs each on a DataLayer of its own,
+// http://127.0.0.1:<port>/AccessDataWS/Service.asmx and runs them on a DataLayer of its own,
 // on SQL Server or on a SQLite file. An exception comes back as a SOAP fault.
 using System;
 using System.Data;

@@ -1,7 +1,8 @@
 // Stand-in for Microsoft SQL Server, which cannot be had here. A small TDS server on 127.0.0.1
 // that keeps each database as a SQLite file (<name>.db) in its data folder and runs the SQL
 // through System.Data.SQLite. It knows only what the library and its callers send: PRELOGIN
-// without encryption, LOGIN7 without a password check, SQL batches, sp_executesql, sys.databases,
+// without encryption, LOGIN7 without a password check (refused for a database that does not
+// exist; master is an empty one), SQL batches, sp_executesql, sys.databases,
 // CREATE DATABASE, IF [NOT] EXISTS, SET DATEFORMAT and @@IDENTITY.
 using System;
 using System.Collections.Generic;
@@ -165,6 +166,8 @@ namespace SqlServer
         {
             int size = BitConverter.ToInt32(login, 8);
             _database = Encoding.Unicode.GetString(login, BitConverter.ToUInt16(login, 68), BitConverter.ToUInt16(login, 70) * 2);
+            if (_database != "" && !_database.Equals("master", StringComparison.OrdinalIgnoreCase) && !File.Exists(DatabaseFile(_database)))
+                throw new InvalidOperationException("Cannot open database \"" + _database + "\" requested by the login. The login failed.");
             MemoryStream tokens = new MemoryStream();
             BinaryWriter w = new BinaryWriter(tokens, Encoding.Unicode);
             w.Write((byte)0xE3);

@@ -76,15 +76,30 @@ namespace DataLayer
             // returns null and the database counts as missing. On SQL Server it is read from
             // master, as the database itself may not exist yet.
             string databaseName = GetDatabaseName();
-            string sqlConnection = _sqlConnection;
-            if (!_accessDoneByWS && !_accessDoneSQLite)
-                _sqlConnection = new SqlConnectionStringBuilder(sqlConnection) { InitialCatalog = "master" }.ConnectionString;
-            DataTable dt = SelectQuery(string.Format("SELECT database_id FROM sys.databases WHERE Name = '{0}'; ", databaseName));
-            _sqlConnection = sqlConnection;
+            DataTable dt = OnMaster(() => SelectQuery(string.Format("SELECT database_id FROM sys.databases WHERE Name = '{0}'; ", databaseName)));
             if (dt != null && dt.Rows.Count > 0)
                 return true;
             else
                 return false;
+        }
+
+        /// <summary>
+        /// Runs the call on master when on SQL Server, then goes back to the connection string's
+        /// database.
+        /// </summary>
+        private T OnMaster<T>(Func<T> call)
+        {
+            string sqlConnection = _sqlConnection;
+            if (!_accessDoneByWS && !_accessDoneSQLite)
+                _sqlConnection = new SqlConnectionStringBuilder(sqlConnection) { InitialCatalog = "master" }.ConnectionString;
+            try
+            {
+                return call();
+            }
+            finally
+            {
+                _sqlConnection = sqlConnection;
+            }
         }
 
         public string GetDatabaseVersion()
@@ -274,12 +289,7 @@ namespace DataLayer
                     // stamped only when all four pass. On SQL Server the database is created from
                     // master, as a connection to the missing database fails.
                     string databaseName = GetDatabaseName();
-                    string sqlConnection = _sqlConnection;
-                    if (!_accessDoneByWS && !_accessDoneSQLite)
-                        _sqlConnection = new SqlConnectionStringBuilder(sqlConnection) { InitialCatalog = "master" }.ConnectionString;
-                    int created = InsertQuery(string.Format("IF NOT EXISTS(SELECT * FROM sys.databases WHERE name = '{0}') CREATE DATABASE {0}; ", databaseName));
-                    _sqlConnection = sqlConnection;
-                    if (created >= (int)QueryResult.SUCCESS)
+                    if (OnMaster(() => InsertQuery(string.Format("IF NOT EXISTS(SELECT * FROM sys.databases WHERE name = '{0}') CREATE DATABASE {0}; ", databaseName))) >= (int)QueryResult.SUCCESS)
                     {
                         _log.Log.Debug("success CreateDatabase");
                         if (RunScripts(0) >= (int)QueryResult.SUCCESS)

@@ -13,11 +13,15 @@ namespace Logger
     {
         public ILog Log { get; private set; }
 
+        static Logger()
+        {
+            // Read once, from the file itself: under Mono a web service proxy swaps the
+            // configuration system that ConfigurationManager reads through.
+            XmlConfigurator.Configure(new FileInfo(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile));
+        }
+
         public Logger()
         {
-            // Read from the file itself: under Mono a web service proxy swaps the configuration
-            // system that ConfigurationManager reads through.
-            XmlConfigurator.Configure(new FileInfo(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile));
             Log = LogManager.GetLogger(typeof(Logger));
         }
     }

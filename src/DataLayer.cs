@@ -215,21 +215,21 @@ namespace DataLayer
 
                 bool databaseExists = CheckDatabaseExists();
                 _log.Log.Debug("databaseExists: " + databaseExists);
-                string currentVerion = "-1";
+                string currentVersion = "-1";
 
                 if (ConfigurationManager.AppSettings["pathToExe"] != null && ConfigurationManager.AppSettings["pathToExe"].ToString() != "")
                 {
                     // With pathToExe set, the version comes from that file's product version;
                     // otherwise from the entry assembly.
                     System.Diagnostics.FileVersionInfo file = System.Diagnostics.FileVersionInfo.GetVersionInfo(ConfigurationManager.AppSettings["pathToExe"].ToString());
-                    currentVerion = file.ProductVersion;
+                    currentVersion = file.ProductVersion;
                 }
                 else
                 {
-                    currentVerion = System.Reflection.Assembly.GetEntryAssembly().GetName().Version.ToString();
+                    currentVersion = System.Reflection.Assembly.GetEntryAssembly().GetName().Version.ToString();
                 }
 
-                _log.Log.Debug("currentVerion: " + currentVerion);
+                _log.Log.Debug("currentVersion: " + currentVersion);
                 if (databaseExists)
                 {
                     string databaseVersion = GetDatabaseVersion();
@@ -245,21 +245,21 @@ namespace DataLayer
                     }
                     else
                     {
-                        if (currentVerion != "-1")
+                        if (currentVersion != "-1")
                         {
                             try
                             {
-                                string[] currentVerionSplit = currentVerion.Split('.');
+                                string[] currentVersionSplit = currentVersion.Split('.');
                                 // Packs major.minor.build into one number: 2.5.13 becomes
                                 // 20050013. Minor values of 1000 or more overlap the major part,
                                 // and a major of 215 or more overflows int.
-                                long currentVerionLong = int.Parse(currentVerionSplit[0]) * 10000000 + int.Parse(currentVerionSplit[1]) * 10000 + int.Parse(currentVerionSplit[2]);
+                                long currentVersionLong = int.Parse(currentVersionSplit[0]) * 10000000 + int.Parse(currentVersionSplit[1]) * 10000 + int.Parse(currentVersionSplit[2]);
                                 string[] databaseVersionSplit = databaseVersion.ToString().Split('.');
                                 long databaseVersionLong = int.Parse(databaseVersionSplit[0]) * 10000000 + int.Parse(databaseVersionSplit[1]) * 10000 + int.Parse(databaseVersionSplit[2]);
 
                                 // Only a newer program triggers the upgrade; the same or an older
                                 // version leaves the database as it is.
-                                if (currentVerionLong > databaseVersionLong)
+                                if (currentVersionLong > databaseVersionLong)
                                 {
                                     needToUpdate = true;
                                 }
@@ -279,7 +279,7 @@ namespace DataLayer
                             _log.Log.Debug("success run update script");
                             // The version is stamped only after the upgrade script succeeded, so a
                             // failed upgrade is retried on the next start.
-                            UpateQuery(string.Format("UPDATE DBVersion SET version = '{0}' ", currentVerion));
+                            UpateQuery(string.Format("UPDATE DBVersion SET version = '{0}' ", currentVersion));
                         }
                     }
                 }
@@ -301,7 +301,7 @@ namespace DataLayer
                                 if (RunScripts(2) >= (int)QueryResult.SUCCESS)
                                 {
                                     _log.Log.Debug("success insert country data");
-                                    UpateQuery(string.Format("UPDATE DBVersion SET version = '{0}' ", currentVerion));
+                                    UpateQuery(string.Format("UPDATE DBVersion SET version = '{0}' ", currentVersion));
                                 }
                             }
                         }
@@ -523,28 +523,29 @@ namespace DataLayer
 
         public int savePictureToDatabase(string filename, byte[] picture, string idVisitors)
         {
-            var myacParamID = Guid.NewGuid().ToString();
+            var idVisitorsPictures = Guid.NewGuid().ToString();
             // Takes a new GUID as key; the image goes in as a VarBinary sized to the array.
             var sql = "INSERT INTO VisitorsPicture (idVisitorsPictures, [idVisitors],[imageName],[imageBytes]) VALUES (@idVisitorsPictures, @idVisitors, @imageName, {0})";
-            var sqlSelect = string.Format(sql, "@imageBytes");
+            var sqlInsert = string.Format(sql, "@imageBytes");
             try
             {
                 var parm = new SqlParameter("@imageBytes", SqlDbType.VarBinary, picture.Length);
                 parm.Value = picture;
 
-                using (SqlCommand myACmd = new SqlCommand(sqlSelect))
+                using (SqlCommand command = new SqlCommand(sqlInsert))
                 {
-                    myACmd.Parameters.AddWithValue("@idVisitorsPictures", myacParamID);
-                    myACmd.Parameters.AddWithValue("@idVisitors", idVisitors ?? string.Empty);
-                    myACmd.Parameters.AddWithValue("@imageName", filename ?? string.Empty);
+                    command.Parameters.AddWithValue("@idVisitorsPictures", idVisitorsPictures);
+                    command.Parameters.AddWithValue("@idVisitors", idVisitors ?? string.Empty);
+                    command.Parameters.AddWithValue("@imageName", filename ?? string.Empty);
                     // Writes straight to SQL Server whatever backend was chosen. Returns the rows
                     // written, or -1 on failure.
-                    myACmd.Parameters.Add(parm); return ExecuteNonQuery(myACmd);
+                    command.Parameters.Add(parm);
+                    return ExecuteNonQuery(command);
                 }
             }
             catch (Exception ex)
             {
-                _log.Log.Info(sqlSelect);
+                _log.Log.Info(sqlInsert);
                 _log.Log.Error("Error saving visitor picture!", ex);
             }
             return (int)QueryResult.ERROR;

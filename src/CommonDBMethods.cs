@@ -47,14 +47,12 @@ namespace DataLayer
 
         public static string DateTimeToStringDate(DateTime time)
         {
-            string resultDate = time.Date.ToString("dd-MM-yyyy");
-            return resultDate;
+            return time.Date.ToString("dd-MM-yyyy");
         }
 
         public static bool ContainColumn(string columnName, DataTable table)
         {
-            DataColumnCollection columns = table.Columns;
-            if (columns.Contains(columnName))
+            if (table.Columns.Contains(columnName))
                 return true;
             return false;
         }

@@ -119,11 +119,11 @@ namespace DataLayer
         {
             string path = "./";
 
-            if (ConfigurationManager.AppSettings["pathToExe"] != null && ConfigurationManager.AppSettings["pathToExe"].ToString() != "")
+            if (ConfigurationManager.AppSettings["pathToExe"] != null && ConfigurationManager.AppSettings["pathToExe"] != "")
             {
                 // pathToExe names the executable, so its folder is everything before the last
                 // backslash.
-                path = ConfigurationManager.AppSettings["pathToExe"].ToString().Substring(0, ConfigurationManager.AppSettings["pathToExe"].ToString().LastIndexOf("\\"));
+                path = ConfigurationManager.AppSettings["pathToExe"].Substring(0, ConfigurationManager.AppSettings["pathToExe"].LastIndexOf("\\"));
             }
 
 
@@ -142,11 +142,11 @@ namespace DataLayer
             if (option == 2)
             {
                 file = new FileInfo(path + "\\Dados\\PT_data.sql");
-                if (ConfigurationManager.AppSettings["language"] != null && ConfigurationManager.AppSettings["language"].ToString() != "")
+                if (ConfigurationManager.AppSettings["language"] != null && ConfigurationManager.AppSettings["language"] != "")
                 {
                     // The language code is the file prefix, e.g. "EN" loads Dados\EN_data.sql;
                     // without it the PT file is used.
-                    file = new FileInfo(string.Format(path + "\\Dados\\{0}_data.sql", ConfigurationManager.AppSettings["language"].ToString()));
+                    file = new FileInfo(string.Format(path + "\\Dados\\{0}_data.sql", ConfigurationManager.AppSettings["language"]));
                 }
                 else
                 {
@@ -217,11 +217,11 @@ namespace DataLayer
                 _log.Log.Debug("databaseExists: " + databaseExists);
                 string currentVersion = "-1";
 
-                if (ConfigurationManager.AppSettings["pathToExe"] != null && ConfigurationManager.AppSettings["pathToExe"].ToString() != "")
+                if (ConfigurationManager.AppSettings["pathToExe"] != null && ConfigurationManager.AppSettings["pathToExe"] != "")
                 {
                     // With pathToExe set, the version comes from that file's product version;
                     // otherwise from the entry assembly.
-                    System.Diagnostics.FileVersionInfo file = System.Diagnostics.FileVersionInfo.GetVersionInfo(ConfigurationManager.AppSettings["pathToExe"].ToString());
+                    System.Diagnostics.FileVersionInfo file = System.Diagnostics.FileVersionInfo.GetVersionInfo(ConfigurationManager.AppSettings["pathToExe"]);
                     currentVersion = file.ProductVersion;
                 }
                 else
@@ -254,7 +254,7 @@ namespace DataLayer
                                 // 20050013. Minor values of 1000 or more overlap the major part,
                                 // and a major of 215 or more overflows int.
                                 long currentVersionLong = int.Parse(currentVersionSplit[0]) * 10000000 + int.Parse(currentVersionSplit[1]) * 10000 + int.Parse(currentVersionSplit[2]);
-                                string[] databaseVersionSplit = databaseVersion.ToString().Split('.');
+                                string[] databaseVersionSplit = databaseVersion.Split('.');
                                 long databaseVersionLong = int.Parse(databaseVersionSplit[0]) * 10000000 + int.Parse(databaseVersionSplit[1]) * 10000 + int.Parse(databaseVersionSplit[2]);
 
                                 // Only a newer program triggers the upgrade; the same or an older
@@ -378,7 +378,7 @@ namespace DataLayer
         /// <returns></returns>
         public DataTable SelectQuery(string query)
         {
-            DataSet complete = new DataSet();
+            DataSet complete;
             if (_accessDoneByWS == true)
             {
                 // Every backend's result is reduced to its first table, or null when there is
@@ -442,7 +442,7 @@ namespace DataLayer
         {
             if (_accessDoneByWS == true)
             {
-                return _wsAccess.InsertQueryPK(query, primaryKey).ToString();
+                return _wsAccess.InsertQueryPK(query, primaryKey);
             }
             else if (_accessDoneSQLite)
             {
@@ -558,7 +558,7 @@ namespace DataLayer
         /// <returns></returns>
         public DataSet PerformSelectQuery(string query)
         {
-            DataSet complete = new DataSet();
+            DataSet complete;
             try
             {
                 using (SqlConnection connection = new SqlConnection(_sqlConnection))

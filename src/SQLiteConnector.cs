@@ -94,9 +94,9 @@ namespace DataLayer
                 if (myTransaction != null)
                     myTransaction.Rollback();
                 objConnectionSQLite.Close();
-                return -1;
+                return (int)DataLayer.QueryResult.ERROR;
             }
-            return 0;
+            return (int)DataLayer.QueryResult.SUCCESS;
 
         }
     }
